@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Lanvarel.MSTAR.Explorer;
 using Lanvarel.MSTAR.Logger;
 using Lanvarel.NETMF.MSTAR;
-using Lanvarel.NETMF.MSTAR.MStarConst;
+using static Lanvarel.NETMF.MSTAR.MStarConst;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.InteropServices;
@@ -80,7 +80,7 @@ namespace Lanvarel.MSTAR
                 if (_firmwareVersion == null)
                 {
                     _firmwareVersion = ReadIODevice<MSTAR_TK_VERSION>(
-                        MSTAR_TK_RW.FLASH_CONFIG, FLASH_VERSION_ADDRESS).Value;
+                        MSTAR_TK_RW.FLASH, FLASH_VERSION_ADDRESS).Value;
                     MSTAR.Logger.SyncLogger.Info("MStarDevice.FirmwareVersion", _firmwareVersion.ToString());
                 }
                 return _firmwareVersion;
@@ -324,7 +324,7 @@ namespace Lanvarel.MSTAR
         {
             Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(device, sta, length));
             var res = new byte[length];
-            _ioDevice.Read(ref res, res.Length, bCount, ref nOffset);
+            _ioDevice.Read(ref res, res.Length, bCount, ref nOffset, null);
             return res;
         }
 
@@ -441,7 +441,7 @@ namespace Lanvarel.MSTAR
             var i = 0;
             foreach (var flashPageInfo in _flashPagesInfo)
             {
-                var res = ReadIODevice(MSTAR_TK_RW.FLASH_CONFIG, flashPageInfo.Address, flashPageInfo.Length, useBytes, ref offset);
+                var res = ReadIODevice(MSTAR_TK_RW.FLASH, flashPageInfo.Address, flashPageInfo.Length, useBytes, ref offset);
                 Array.Copy(res, 0, flashData, i, res.Length);
                 i += flashPageInfo.Length;
             }
@@ -485,7 +485,7 @@ namespace Lanvarel.MSTAR
         /// </summary>
         private int RequestPropString(int propIndex)
         {
-            var res = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PARAM_CONFIG, propIndex, 0));
+            var res = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.STRING, propIndex, 0));
             return res.Length;
         }
 
@@ -536,7 +536,7 @@ namespace Lanvarel.MSTAR
         {
             try
             {
-                var res = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PAYMENT_CONFIG, index, 0));
+                var res = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PAYMENT_LINE, index, 0));
                 return ReadString(res.Length);
             }
             catch (MStarStateException ex)
@@ -560,11 +560,11 @@ namespace Lanvarel.MSTAR
                 {
                     _propertyIntList = new List<int>();
                     var allRanges = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PROPERTY_NUM, 0, 0));
-                    foreach (MSTARTK_OPOS_PROPERTY_RANGE strangeProps in _ioDevice.ReadArray<MSTARTK_OPOS_PROPERTY_RANGE>(allRanges.Length))
+                    foreach (MSTARTK_OPOS_PROPERTY_RANGE strangeProps in _ioDevice.ReadArray<MSTARTK_OPOS_PROPERTY_RANGE>(allRanges.Length, null))
                     {
                         // The third argument is the range width Last - First.
-                        var numRanges = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PROPERTY_NUM_RANGES, strangeProps.First, strangeProps.Last - strangeProps.First));
-                        foreach (MSTARTK_OPOS_PROPERTY_NUM num in _ioDevice.ReadArray<MSTARTK_OPOS_PROPERTY_NUM>(numRanges.Length))
+                        var numRanges = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PROPERTY_RANGE, strangeProps.First, strangeProps.Last - strangeProps.First));
+                        foreach (MSTARTK_OPOS_PROPERTY_NUM num in _ioDevice.ReadArray<MSTARTK_OPOS_PROPERTY_NUM>(numRanges.Length, null))
                         {
                             if ((int)OPOS_OP_CUST_PROPERTY.END != num.PropIndex)
                                 _propertyIntList.Add(num.PropIndex);

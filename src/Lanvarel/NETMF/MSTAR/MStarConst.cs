@@ -392,10 +392,9 @@ namespace Lanvarel.NETMF.MSTAR
 
             public static explicit operator DateTime(MSTARTK_DATE_TIME value)
             { 
-                // The stored year byte is passed to the DateTime constructor as is, so a value of
-                // 12 builds year 12, not 2012. Seconds are always zero because the record carries
-                // no seconds field.
-                return new DateTime(value._year, value._month, value._day, value._hour, value._min, 0);         
+                // The stored year byte holds the year less 2000, so a value of 12 builds year
+                // 2012. Seconds are always zero because the record carries no seconds field.
+                return new DateTime(2000 + value._year, value._month, value._day, value._hour, value._min, 0);         
             }
 
             public static implicit operator MSTARTK_DATE_TIME(DateTime value)
