@@ -170,6 +170,7 @@ namespace Lanvarel.MSTAR.HidLib
     /// </summary>
     internal sealed class PtyConnection
     {
+        private const int O_RDONLY = 0;
         private const int O_RDWR = 2;
         private const int O_NOCTTY = 0x100;
         private const int F_SETFL = 4;
@@ -198,6 +199,8 @@ namespace Lanvarel.MSTAR.HidLib
         [DllImport("libc", SetLastError = true)] private static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
         [DllImport("libc", SetLastError = true)] private static extern int poll(ref PollFd fd, uint count, int timeout);
         [DllImport("libc", SetLastError = true)] private static extern int close(int fd);
+        [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags);
+        [DllImport("libc", SetLastError = true)] private static extern int dup2(int fd, int target);
 
         private readonly int _master;
         private readonly List<byte> _received = new List<byte>();
@@ -285,11 +288,23 @@ namespace Lanvarel.MSTAR.HidLib
             }
         }
 
+        /// <summary>
+        /// A read started after the pseudo-terminal hung up would end with no data and no error,
+        /// so, while the driver still holds the slave, a directory takes its descriptor first:
+        /// the driver's reads then fail as on a device that is gone.
+        /// </summary>
         public void Close()
         {
             if (_closed)
                 return;
             _closed = true;
+            var fd = new PollFd { Fd = _master, Events = POLLIN };
+            if (poll(ref fd, 1, 0) >= 0 && (fd.Revents & POLLHUP) == 0)
+            {
+                int directory = open("/", O_RDONLY);
+                dup2(directory, (int)Handle);
+                close(directory);
+            }
             close(_master);
         }
     }

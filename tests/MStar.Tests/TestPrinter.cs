@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Lanvarel.MSTAR;
+using Lanvarel.MSTAR.Explorer;
+using Lanvarel.MSTAR.HidLib;
+
+namespace MStar.Tests
+{
+    /// <summary>
+    /// A freshly plugged simulated printer, found, started and opened as a program does, with
+    /// the lines it prints.
+    /// </summary>
+    internal sealed class TestPrinter : IDisposable
+    {
+        public readonly string Path;
+        public readonly MStarExplorer Explorer = new MStarExplorer();
+        public readonly MStarDevice Device;
+        private readonly List<string> _lines = new List<string>();
+
+        public TestPrinter(Version firmware = null)
+        {
+            Path = MStarStandIn.Plug(MStarStandIn.DefaultHardwareId);
+            if (firmware != null)
+                MStarStandIn.SetFirmwareVersion(Path, firmware);
+            Explorer.Refresh();
+            var info = Explorer.GetDevices().Cast<DeviceInfo>().Single(i => i.HardwarePath == Path);
+            Device = Explorer.CreateInstance(info);
+            Device.DeviceLogEvent += (s, e) => { lock (_lines) _lines.Add(e.Line); };
+            Device.Start(info.HardwarePath);
+            Device.Open();
+            Device.Enabled = true;
+        }
+
+        public string[] Lines
+        {
+            get { lock (_lines) return _lines.ToArray(); }
+        }
+
+        /// <summary>
+        /// Waits for a printed line that contains the text.
+        /// </summary>
+        public string WaitForLine(string text)
+        {
+            string line = null;
+            Until(() => (line = Lines.FirstOrDefault(l => l.Contains(text))) != null, text);
+            return line;
+        }
+
+        public static void Until(Func<bool> condition, string what)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed > TimeSpan.FromSeconds(10))
+                    throw new TimeoutException("Waited in vain for " + what);
+                Thread.Sleep(20);
+            }
+        }
+
+        public void Dispose()
+        {
+            Device.Close();
+            Device.Dispose();
+            MStarStandIn.Unplug(Path);
+        }
+    }
+}
