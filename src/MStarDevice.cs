@@ -506,9 +506,8 @@ namespace Lanvarel.MSTAR
         }
 
         /// <summary>
-        /// Joins the non-empty payment lines 0 to 7 with ", ". After an empty slot the delimiter
-        /// resets, so the next found line is appended with no separator. For example, lines "Cash",
-        /// "", "Card" give "CashCard".
+        /// Joins the non-empty payment lines 0 to 7 with ", ", skipping empty slots. For example,
+        /// lines "Cash", "", "Card" give "Cash, Card".
         /// </summary>
         public string PredefinedPaymentLines
         {
@@ -525,8 +524,6 @@ namespace Lanvarel.MSTAR
                         res += currentDelimiter + str;
                         currentDelimiter = delimiter;
                     }
-                    else
-                        currentDelimiter = string.Empty;
                 }
                 return res;
             }

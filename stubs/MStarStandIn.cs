@@ -766,7 +766,7 @@ namespace Lanvarel.MSTAR.HidLib
         private byte FlashByte(int address)
         {
             if (address < VersionAddress || address >= VersionAddress + 28)
-                return (byte)(address >> 8 * (3 - address % 4));
+                return (byte)((address & ~3) >> 8 * (3 - address % 4));
             var record = new byte[] { (byte)Firmware.Major, (byte)Firmware.Minor, (byte)(Firmware.Build >> 8), (byte)Firmware.Build }
                 .Concat(Latin1.GetBytes("Dec 14 2026 00:00:00")).Concat(new byte[24]).ToArray();
             return record[address - VersionAddress];

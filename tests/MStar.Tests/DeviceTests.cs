@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Lanvarel.MSTAR;
+using Lanvarel.MSTAR.HidLib;
+using Lanvarel.NETMF.MSTAR.UPOS;
+using Xunit;
+
+namespace MStar.Tests
+{
+    public class DeviceTests
+    {
+        [Fact]
+        public void EnabledSendsOpenAndCloseHid()
+        {
+            using (var printer = new TestPrinter())
+            {
+                var functions = new List<string>();
+                printer.Device.DeviceRawDbgEvent += (s, e) => { lock (functions) functions.Add(Encoding.ASCII.GetString(e.Line).TrimEnd('\0')); };
+                printer.Device.Enabled = false;
+                printer.Device.GetDate();
+                printer.Device.Enabled = true;
+                printer.Device.GetPropertyNum(1);
+
+                TestPrinter.Until(() => { lock (functions) return functions.Contains("GetPropertyNum"); }, "GetPropertyNum");
+                Assert.DoesNotContain("getDate", functions);
+
+                printer.Device.Close();
+                printer.Device.Start(printer.Path);
+                printer.Device.Open();
+                Assert.Equal(0, printer.Device.GetPropertyNum(1));
+            }
+        }
+
+        [Fact]
+        public void SetDateThenGetDateGivesItBack()
+        {
+            using (var printer = new TestPrinter())
+            {
+                var date = new DateTime(2031, 5, 17, 8, 45, 0);
+                printer.Device.SetDate(date);
+
+                Assert.Equal(date, printer.Device.GetDate());
+            }
+        }
+
+        [Fact]
+        public void PropertiesAreSetReadAndListedAcrossRanges()
+        {
+            using (var printer = new TestPrinter())
+            {
+                printer.Device.SetPropertyNum(2, 42);
+
+                Assert.Equal(42, printer.Device.GetPropertyNum(2));
+                Assert.Equal(new[] { 1, 2, 3, 10, 11 }, printer.Device.PropertyIntList);
+                Assert.Equal("MStar-TK fiscal printer", printer.Device.DeviceDescription);
+            }
+        }
+
+        [Fact]
+        public void PaymentLinesSkipUnsupportedOnes()
+        {
+            using (var printer = new TestPrinter())
+            {
+                Assert.Equal("Card", printer.Device.GetPaymentLine(1));
+                Assert.Equal("", printer.Device.GetPaymentLine(2));
+                Assert.Equal("Cash, Card, Credit", printer.Device.PredefinedPaymentLines);
+
+                var ex = Assert.Throws<MStarStateException>(() => printer.Device.GetPaymentLine(8));
+                Assert.Equal(MStarStandIn.ErrBadParameter, ex.ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void ReadFlashInTheWorkerReturnsPagesInOrderWithProgress()
+        {
+            using (var printer = new TestPrinter(new Version(1, 2, 300)))
+            {
+                var device = printer.Device;
+                byte[] flash = null;
+                var progress = new List<int>();
+                var completed = new ManualResetEventSlim();
+                device.DoWork += (s, e) => flash = device.ReadFlash();
+                device.ProgressChanged += (s, e) => { lock (progress) progress.Add(e.ProgressPercentage); };
+                device.RunWorkerCompleted += (s, e) => completed.Set();
+
+                Assert.Equal(new Version(1, 2, 300, 0), device.FirmwareVersion);
+                device.RunWorkerAsync();
+                Assert.True(completed.Wait(TimeSpan.FromSeconds(30)));
+
+                Assert.Equal(0x40000, flash.Length);
+                var pages = new[] { 0x00000, 0x08000, 0x18000, 0x28000, 0x38000, 0x48000, 0x58000, 0x68000 };
+                for (int i = 0; i < pages.Length; i++)
+                    Assert.Equal(pages[i], flash[i * 0x8000] << 24 | flash[i * 0x8000 + 1] << 16 | flash[i * 0x8000 + 2] << 8 | flash[i * 0x8000 + 3]);
+                Assert.Equal(new byte[] { 1, 2, 1, 44 }, flash.Skip(0x7FE4).Take(4).ToArray());
+                TestPrinter.Until(() => { lock (progress) return progress.Contains(100); }, "progress 100");
+            }
+        }
+
+        private sealed class CountingInvoker : ISynchronizeInvoke
+        {
+            public int Calls;
+
+            public bool InvokeRequired => true;
+
+            public IAsyncResult BeginInvoke(Delegate method, object[] args)
+            {
+                Invoke(method, args);
+                return null;
+            }
+
+            public object EndInvoke(IAsyncResult result) => null;
+
+            public object Invoke(Delegate method, object[] args)
+            {
+                Interlocked.Increment(ref Calls);
+                return method.DynamicInvoke(args);
+            }
+        }
+
+        [Fact]
+        public void EventsAreRaisedThroughTheSynchronizingObject()
+        {
+            using (var printer = new TestPrinter())
+            {
+                var device = printer.Device;
+                var invoker = new CountingInvoker();
+                var raw = new List<byte[]>();
+                PrinterStateEventArgs state = null;
+                DeviceStatusUpdateEventArgs status = null;
+                device.SynchronizingObject = invoker;
+                device.IOEncoding = Encoding.GetEncoding(1251);
+                device.DeviceRawLogEvent += (s, e) => { lock (raw) raw.Add(e.Line); };
+                device.PrinterStateEvent += (s, e) => state = e;
+                device.DeviceStatusUpdateEvent += (s, e) => status = e;
+
+                device.SetPosId("Касса", "1");
+                MStarStandIn.SetPrinterStatus(printer.Path, 0x0800);
+
+                Assert.Equal("POS Касса CASHIER 1", printer.WaitForLine("POS"));
+                lock (raw)
+                    Assert.Equal(new byte[] { 0xCA, 0xE0, 0xF1, 0xF1, 0xE0 }, raw.Single().Skip(4).Take(5).ToArray());
+                TestPrinter.Until(() => state != null && status != null, "printer state and status");
+                Assert.True(state.RecEmpty);
+                Assert.False(state.CoverOpen);
+                Assert.Equal(OPOS.PRINTER_STATE.MONITOR, status.Status.UPOSRegs.PrinterState);
+                Assert.True(invoker.Calls >= 3);
+            }
+        }
+
+        [Fact]
+        public void RefusedRequestThrowsWithTheErrorCode()
+        {
+            using (var printer = new TestPrinter())
+            {
+                var ex = Assert.Throws<MStarStateException>(() => printer.Device.EndFiscalReceipt(false));
+
+                Assert.Equal(MStarStandIn.ErrWrongState, ex.ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void TestLoopsStringsBack()
+        {
+            using (var printer = new TestPrinter())
+            {
+                printer.Device.Test(1);
+
+                Assert.Equal("MStar-TK fiscal printer", printer.Device.DeviceDescription);
+            }
+        }
+    }
+}
