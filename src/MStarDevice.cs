@@ -618,7 +618,7 @@ namespace Lanvarel.MSTAR
         {
             var args = new[] { description, unitName };
             var req = new MSTARTK_STACK_printRecItem(new BcdUint(price, CurrencyDecimalDot),
-                                                     new BcdUint(quantity),
+                                                     new BcdUint(quantity, QuantityDecimalDot),
                                                      vatInfo,
                                                      new BcdUint(unitPrice, CurrencyDecimalDot),
                                                      args);
@@ -750,7 +750,7 @@ namespace Lanvarel.MSTAR
 
             // Firmware 1.0.50 and older take the payment as a currency-scaled BcdUint. Newer
             // firmware uses the printRecTotal51 layout, which takes the payment as a BcdFloat.
-            if (FirmwareVersion <= new Version(1, 0, 50))
+            if (FirmwareVersion <= new Version(1, 0, 50, 0))
                 req = new MSTARTK_STACK_printRecTotal((byte)paymentType, new BcdUint(total, CurrencyDecimalDot), new BcdUint(payment, CurrencyDecimalDot));
             else
                 req = new MSTARTK_STACK_printRecTotal51((byte)paymentType, new BcdUint(total, CurrencyDecimalDot), new BcdFloat(payment));

@@ -40,12 +40,12 @@ namespace MStar.Tests
         }
 
         /// <summary>
-        /// Waits for a printed line that contains the text.
+        /// Waits for a printed line that starts with the text.
         /// </summary>
         public string WaitForLine(string text)
         {
             string line = null;
-            Until(() => (line = Lines.FirstOrDefault(l => l.Contains(text))) != null, text);
+            Until(() => (line = Lines.FirstOrDefault(l => l.StartsWith(text))) != null, text);
             return line;
         }
 
