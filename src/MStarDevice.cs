@@ -701,10 +701,18 @@ namespace Lanvarel.MSTAR
 
         public void PrintRecMessage(string message)
         {
+            var args = new[] { message };
+            var req = new MSTARTK_STACK_printRecMessage(args);
+            WriteStringParams(args);
+            Request(req);
         }
 
         public void PrintRecNotPaid(string description, decimal amount)
         {
+            var args = new[] { description };
+            var req = new MSTARTK_STACK_printRecNotPaid(new BcdUint(amount, CurrencyDecimalDot), args);
+            WriteStringParams(args);
+            Request(req);
         }
         public void PrintRecRefund(string description, decimal amount, int vatInfo)
         {
@@ -731,14 +739,24 @@ namespace Lanvarel.MSTAR
 
         public void PrintRecSubtotalAdjustment(int adjustmentType, string description, decimal amount)
         {
+            var args = new[] { description };
+            var req = new MSTARTK_STACK_printRecSubtotalAdjustment(adjustmentType, new BcdUint(amount, CurrencyDecimalDot), args);
+            WriteStringParams(args);
+            Request(req);
         }
 
         public void PrintRecSubtotalAdjustVoid(int adjustmentType, decimal amount)
         {
+            var req = new MSTARTK_STACK_printRecSubtotalAdjustment(adjustmentType, new BcdUint(amount, CurrencyDecimalDot)) { IsVoid = true };
+            Request(req);
         }
 
         public void PrintRecTaxId(string taxId)
         {
+            var args = new[] { taxId };
+            var req = new MSTARTK_STACK_printRecTaxID(args);
+            WriteStringParams(args);
+            Request(req);
         }
         public void PrintRecTotal(decimal total, decimal payment, string description)
         {
@@ -766,8 +784,20 @@ namespace Lanvarel.MSTAR
             Request(req);
         }
 
+        /// <summary>
+        /// Report type 2 is the date report: start and end are read as ddMMyyyyHHmm. Any other
+        /// type takes them as report numbers.
+        /// </summary>
         public void PrintReport(int reportType, string startNum, string endNum)
         {
+            if (reportType == 2)
+                Request(new MSTARTK_STACK_printReportByDate(reportType,
+                                                            DateTime.ParseExact(startNum, "ddMMyyyyHHmm", CultureInfo.InvariantCulture),
+                                                            DateTime.ParseExact(endNum, "ddMMyyyyHHmm", CultureInfo.InvariantCulture)));
+            else
+                Request(new MSTARTK_STACK_printReportByNum(reportType,
+                                                           int.Parse(startNum, CultureInfo.InvariantCulture),
+                                                           int.Parse(endNum, CultureInfo.InvariantCulture)));
         }
 
         public void PrintXReport()
@@ -787,6 +817,7 @@ namespace Lanvarel.MSTAR
 
         public void SetCurrency(int newCurrency)
         {
+            Request(new MSTARTK_STACK_setCurrency(newCurrency));
         }
 
         public void SetDate(DateTime newDate)
@@ -796,6 +827,10 @@ namespace Lanvarel.MSTAR
 
         public void SetHeaderLine(int lineNumber, string text, bool doubleWidth)
         {
+            var args = new[] { text };
+            var req = new MSTARTK_STACK_setHeaderLine((uint)lineNumber, args) { IsDoubleWidth = doubleWidth };
+            WriteStringParams(args);
+            Request(req);
         }
 
         public void SetPosId(string posId, string cashierId)
@@ -808,22 +843,40 @@ namespace Lanvarel.MSTAR
 
         public void SetStoreFiscalId(string id)
         {
+            var args = new[] { id };
+            var req = new MSTARTK_STACK_setStoreFiscalID(args);
+            WriteStringParams(args);
+            Request(req);
         }
 
         public void SetTrailerLine(int lineNumber, string text, bool doubleWidth)
         {
+            var args = new[] { text };
+            var req = new MSTARTK_STACK_setTrailerLine((uint)lineNumber, args) { IsDoubleWidth = doubleWidth };
+            WriteStringParams(args);
+            Request(req);
         }
 
         public void SetVatTable()
         {
+            Request(new MSTARTK_STACK_setVatTable());
         }
 
+        /// <summary>
+        /// The rate text is read with the invariant culture and sent with 2 decimals; it takes
+        /// effect at SetVatTable.
+        /// </summary>
         public void SetVatValue(int vatId, string vatValue)
         {
+            Request(new MSTARTK_STACK_setVatValue(vatId, new BcdUint(decimal.Parse(vatValue, CultureInfo.InvariantCulture), 2)));
         }
 
         public void VerifyItem(string itemName, int vatId)
         {
+            var args = new[] { itemName };
+            var req = new MSTARTK_STACK_verifyItem(vatId, args);
+            WriteStringParams(args);
+            Request(req);
         }
         #endregion
 

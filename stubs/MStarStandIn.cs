@@ -348,7 +348,13 @@ namespace Lanvarel.MSTAR.HidLib
         private int _dayReceipts;
         private int _dayVoided;
         private long _dayTotal;
-        private readonly List<string> _zReports = new List<string>();
+        private readonly List<Tuple<DateTime, string>> _zReports = new List<Tuple<DateTime, string>>();
+        private readonly SortedDictionary<int, string> _header = new SortedDictionary<int, string>();
+        private readonly SortedDictionary<int, string> _trailer = new SortedDictionary<int, string>();
+        private readonly Dictionary<uint, long> _vatTable = new Dictionary<uint, long> { { 1, 2000 }, { 2, 1000 } };
+        private readonly Dictionary<uint, long> _vatPending = new Dictionary<uint, long>();
+        private string _storeId;
+        private uint? _currency;
 
         public SimulatedPrinter(string hardwareId, int number)
         {
@@ -359,9 +365,16 @@ namespace Lanvarel.MSTAR.HidLib
             ObjectName = @"\Device\" + number.ToString("x8");
         }
 
+        /// <summary>
+        /// The printer clock, to the minute.
+        /// </summary>
         private DateTime Now
         {
-            get { return DateTime.Now + _clockOffset; }
+            get
+            {
+                var now = DateTime.Now + _clockOffset;
+                return now.AddTicks(-(now.Ticks % TimeSpan.TicksPerMinute));
+            }
         }
 
         public bool GetFeature(PtyConnection connection, byte[] buffer)
@@ -530,6 +543,36 @@ namespace Lanvarel.MSTAR.HidLib
                 case FN.Read:
                     Read(connection, (MStarConst.MSTAR_TK_RW)f.U8(), (int)f.U32(), (int)f.U32());
                     break;
+                case FN.setHeaderLine:
+                case FN.setTrailerLine:
+                {
+                    var number = (int)f.U32();
+                    var text = Strings(connection, rc, 1)[0];
+                    (fn == FN.setHeaderLine ? _header : _trailer)[number] = ((rc & DOUBLE_W) != 0 ? "(DW) " : "") + text;
+                    break;
+                }
+                case FN.setStoreFiscalID:
+                    _storeId = Strings(connection, rc, 1)[0];
+                    break;
+                case FN.setCurrency:
+                    _currency = f.U32();
+                    break;
+                case FN.setVatValue:
+                    f.U32();
+                    _vatPending[f.U32()] = f.Bcd();
+                    break;
+                case FN.setVatTable:
+                    foreach (var vat in _vatPending)
+                        _vatTable[vat.Key] = vat.Value;
+                    _vatPending.Clear();
+                    break;
+                case FN.verifyItem:
+                {
+                    var vat = f.U32();
+                    Strings(connection, rc, 1);
+                    Require(_vatTable.ContainsKey(vat), MStarStandIn.ErrUnknownVat);
+                    break;
+                }
                 case FN.SetPropertyNum:
                 case FN.GetPropertyNum:
                 {
@@ -556,6 +599,11 @@ namespace Lanvarel.MSTAR.HidLib
                     _receiptVoided = false;
                     _total = _paid = 0;
                     _receiptLines = new List<string>();
+                    if (f.U8() != 0)
+                    {
+                        foreach (var line in _header.Values)
+                            Print(connection, line);
+                    }
                     Print(connection, "RECEIPT #" + (_receiptNumber + 1));
                     break;
                 case FN.printRecItem:
@@ -571,15 +619,32 @@ namespace Lanvarel.MSTAR.HidLib
                     break;
                 }
                 case FN.printRecItemAdjustment:
+                case FN.printRecSubtotalAdjustment:
                 {
                     RequireSale();
                     long type = f.U32(), amount = f.Bcd();
                     var s = Strings(connection, rc, 1);
                     long delta = (type == 1 || type == 3 ? -amount : amount) * (isVoid ? -1 : 1);
                     _total += delta;
-                    Print(connection, (isVoid ? "VOID " : "") + s[0] + " " + Money(delta));
+                    Print(connection, string.Join(" ", new[] { isVoid ? "VOID" : "", s[0], Money(delta) }.Where(p => p != "")));
                     break;
                 }
+                case FN.printRecMessage:
+                    RequireSale();
+                    Print(connection, Strings(connection, rc, 1)[0]);
+                    break;
+                case FN.printRecNotPaid:
+                {
+                    RequireSale();
+                    long amount = f.Bcd();
+                    _total -= amount;
+                    Print(connection, Strings(connection, rc, 1)[0] + " NOT PAID " + Money(amount));
+                    break;
+                }
+                case FN.printRecTaxID:
+                    RequireSale();
+                    Print(connection, "TAX ID " + Strings(connection, rc, 1)[0]);
+                    break;
                 case FN.printRecItemFuel:
                 {
                     RequireSale();
@@ -643,6 +708,8 @@ namespace Lanvarel.MSTAR.HidLib
                     Require(_receiptOpen, MStarStandIn.ErrWrongState);
                     Require(_receiptVoided || _paid >= _total, MStarStandIn.ErrNotPaid);
                     _receiptNumber++;
+                    foreach (var line in _trailer.Values)
+                        Print(connection, line);
                     Print(connection, "END OF RECEIPT #" + _receiptNumber);
                     if (_receiptVoided)
                     {
@@ -690,10 +757,28 @@ namespace Lanvarel.MSTAR.HidLib
                     var z = "Z REPORT #" + (_zReports.Count + 1) + " " + Now.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
                     Print(connection, z);
                     PrintDay(connection);
-                    _zReports.Add(z + " RECEIPTS " + _dayReceipts + " TOTAL " + Money(_dayTotal));
+                    _zReports.Add(Tuple.Create(Now, z + " RECEIPTS " + _dayReceipts + " TOTAL " + Money(_dayTotal)));
                     _dayReceipts = _dayVoided = 0;
                     _dayTotal = 0;
                     break;
+                case FN.printReport:
+                {
+                    bool byDate = f.U32() == 2;
+                    Print(connection, "REPORT");
+                    if (byDate)
+                    {
+                        DateTime start = f.Date(), end = f.Date();
+                        foreach (var report in _zReports.Where(r => r.Item1 >= start && r.Item1 <= end))
+                            Print(connection, report.Item2);
+                    }
+                    else
+                    {
+                        long start = f.U32(), end = f.U32();
+                        foreach (var report in _zReports.Where((r, i) => i + 1 >= start && i + 1 <= end))
+                            Print(connection, report.Item2);
+                    }
+                    break;
+                }
                 default:
                     throw new RefusedException(MStarStandIn.ErrBadParameter);
             }
@@ -701,6 +786,10 @@ namespace Lanvarel.MSTAR.HidLib
 
         private void PrintDay(PtyConnection connection)
         {
+            if (_storeId != null)
+                Print(connection, "STORE " + _storeId);
+            if (_currency != null)
+                Print(connection, "CURRENCY " + _currency);
             Print(connection, "RECEIPTS " + _dayReceipts);
             Print(connection, "VOIDED " + _dayVoided);
             Print(connection, "TOTAL " + Money(_dayTotal));

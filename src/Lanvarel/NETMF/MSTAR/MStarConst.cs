@@ -115,6 +115,7 @@ namespace Lanvarel.NETMF.MSTAR
             getData,
             getTotalizer,
             printRecTotal51,
+            verifyItem,
 
 
             
@@ -677,6 +678,15 @@ namespace Lanvarel.NETMF.MSTAR
               }
             }
 
+            public bool IsDoubleWidth
+            {
+              set
+              {
+                  if (value) _nRc |= (uint)MSTAR_TK_ITEM_FLAG.DOUBLE_W;
+                  else _nRc &= ~(uint)MSTAR_TK_ITEM_FLAG.DOUBLE_W;
+              }
+            }
+
 
             
             public MSTAR_TK_OPOS_FN_CODE Num
@@ -969,6 +979,11 @@ namespace Lanvarel.NETMF.MSTAR
             {
 
             }
+
+            public MSTARTK_STACK_printRecMessage(string [] strparams)
+                : base(MSTAR_TK_OPOS_FN_CODE.printRecMessage, strparams)
+            {
+            }
         };
 
 
@@ -987,6 +1002,12 @@ namespace Lanvarel.NETMF.MSTAR
             
              public MSTARTK_STACK_printRecNotPaid(BcdUint amount)
                 :this()
+             {
+               _amount=amount;
+             }
+
+             public MSTARTK_STACK_printRecNotPaid(BcdUint amount, string [] strparams)
+                :base(MSTAR_TK_OPOS_FN_CODE.printRecNotPaid, strparams)
              {
                _amount=amount;
              }
@@ -1079,6 +1100,13 @@ namespace Lanvarel.NETMF.MSTAR
               _adjustmentType=adjustmentType;
               _amount=amount;
             }
+
+            public MSTARTK_STACK_printRecSubtotalAdjustment(int adjustmentType, BcdUint amount, string [] strparams)
+                 :base(MSTAR_TK_OPOS_FN_CODE.printRecSubtotalAdjustment, strparams)
+            {
+              _adjustmentType=adjustmentType;
+              _amount=amount;
+            }
         };
 
 
@@ -1091,6 +1119,11 @@ namespace Lanvarel.NETMF.MSTAR
                 : base(MSTAR_TK_OPOS_FN_CODE.printRecTaxID)
             {
 
+            }
+
+            public MSTARTK_STACK_printRecTaxID(string [] strparams)
+                : base(MSTAR_TK_OPOS_FN_CODE.printRecTaxID, strparams)
+            {
             }
         }
         
@@ -1212,7 +1245,7 @@ namespace Lanvarel.NETMF.MSTAR
             /// This overload sends type 0 and passes the VAT ID on unchanged.
             /// </summary>
             public MSTARTK_STACK_setVatValue(int vatID, BcdUint vatValue)
-            :this(vatID, 0, vatValue)
+            :this(0, vatID, vatValue)
             {
             }
             
@@ -1273,6 +1306,71 @@ namespace Lanvarel.NETMF.MSTAR
                 :this()
             {
             _nLineNumber = nLineNumber;
+            }
+
+            public MSTARTK_STACK_setHeaderLine(UInt32 nLineNumber, string [] strparams)
+                :base(MSTAR_TK_OPOS_FN_CODE.setHeaderLine, strparams)
+            {
+            _nLineNumber = nLineNumber;
+            }
+        }
+
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        internal class MSTARTK_STACK_setTrailerLine : MSTARTK_STACK_base_sync
+        {
+            SwUlong _nLineNumber;
+
+            public MSTARTK_STACK_setTrailerLine(UInt32 nLineNumber, string [] strparams)
+                :base(MSTAR_TK_OPOS_FN_CODE.setTrailerLine, strparams)
+            {
+            _nLineNumber = nLineNumber;
+            }
+        }
+
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        internal class MSTARTK_STACK_setStoreFiscalID : MSTARTK_STACK_base_sync
+        {
+            public MSTARTK_STACK_setStoreFiscalID(string [] strparams)
+                :base(MSTAR_TK_OPOS_FN_CODE.setStoreFiscalID, strparams)
+            {
+            }
+        }
+
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        internal class MSTARTK_STACK_setCurrency : MSTARTK_STACK_base_sync
+        {
+            SwUlong _newCurrency;
+
+            public MSTARTK_STACK_setCurrency(int newCurrency)
+                : base(MSTAR_TK_OPOS_FN_CODE.setCurrency)
+            {
+                _newCurrency = newCurrency;
+            }
+        }
+
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        internal class MSTARTK_STACK_setVatTable : MSTARTK_STACK_base_sync
+        {
+            public MSTARTK_STACK_setVatTable()
+                : base(MSTAR_TK_OPOS_FN_CODE.setVatTable)
+            {
+            }
+        }
+
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        internal class MSTARTK_STACK_verifyItem : MSTARTK_STACK_base_sync
+        {
+            SwUlong _vatID;
+
+            public MSTARTK_STACK_verifyItem(int vatID, string [] strparams)
+                :base(MSTAR_TK_OPOS_FN_CODE.verifyItem, strparams)
+            {
+                _vatID = vatID;
             }
         }
 
