@@ -427,7 +427,6 @@ namespace Lanvarel.MSTAR.HidLib
             try
             {
                 Handle(connection, fn, rc, new Fields(buffer, 7));
-                _lastError = 0;
             }
             catch (RefusedException ex)
             {
@@ -526,7 +525,9 @@ namespace Lanvarel.MSTAR.HidLib
             switch (fn)
             {
                 case FN.open:
+                    break;
                 case FN.clearError:
+                    _lastError = 0;
                     break;
                 case FN.getDate:
                     Fields.PutDate(connection.Answer, 7, Now);

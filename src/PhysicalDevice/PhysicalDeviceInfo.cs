@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -96,33 +97,32 @@ namespace Lanvarel.MSTAR.PhysicalDevice
             }
         }
 
-        /// <summary>
-        /// Handler exceptions are logged, so the timer keeps running.
-        /// </summary>
         private void Rescan(object state)
         {
-            try
-            {
-                var devices = ReadDevices(_classGuid);
-                var old = SetDevices(devices);
-                foreach (var device in devices)
-                {
-                    if (!old.Exists(d => d.DevicePath == device.DevicePath))
-                        OnDeviceAddedHandler?.Invoke(this, new PhysicalDeviceChangedEventArgs(device));
-                }
-                foreach (var device in old)
-                {
-                    if (!devices.Exists(d => d.DevicePath == device.DevicePath))
-                        OnDeviceRemovedHandler?.Invoke(this, new PhysicalDeviceChangedEventArgs(device));
-                }
-            }
-            catch (Exception ex)
-            {
-                SyncLogger.Error("PhysicalDeviceInfo", "Exception while rescanning devices.", ex);
-            }
+            var devices = ReadDevices(_classGuid);
+            var old = SetDevices(devices);
+            foreach (var device in devices.Where(d => !old.Exists(o => o.DevicePath == d.DevicePath)))
+                Raise(OnDeviceAddedHandler, device);
+            foreach (var device in old.Where(o => !devices.Exists(d => d.DevicePath == o.DevicePath)))
+                Raise(OnDeviceRemovedHandler, device);
             lock (_lock)
             {
                 _timer?.Change(RescanPeriod, Timeout.Infinite);
+            }
+        }
+
+        /// <summary>
+        /// A handler's exception is logged, so the other devices' events and the timer go on.
+        /// </summary>
+        private void Raise(EventHandler<PhysicalDeviceChangedEventArgs> handler, PhysicalDevice device)
+        {
+            try
+            {
+                handler?.Invoke(this, new PhysicalDeviceChangedEventArgs(device));
+            }
+            catch (Exception ex)
+            {
+                SyncLogger.Error("PhysicalDeviceInfo", "Exception in a device changed handler.", ex);
             }
         }
 
