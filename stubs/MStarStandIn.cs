@@ -608,15 +608,19 @@ namespace Lanvarel.MSTAR.HidLib
                     Print(connection, "RECEIPT #" + (_receiptNumber + 1));
                     break;
                 case FN.printRecItem:
+                case FN.printRecItemFuel:
                 {
                     RequireSale();
                     long price = f.Bcd(), quantity = f.Bcd();
                     f.U32();
                     long unitPrice = f.Bcd();
-                    var s = Strings(connection, rc, 2);
+                    // A fuel void sends the description alone.
+                    var s = fn == FN.printRecItemFuel && isVoid ? new[] { Strings(connection, rc, 1)[0], "" } : Strings(connection, rc, 2);
                     _total += isVoid ? -price : price;
                     Print(connection, (isVoid ? "VOID " : "") + s[0] + " " + Quantity(quantity) + " " + s[1] + " x " + Money(unitPrice) +
                                       " = " + Money(isVoid ? -price : price));
+                    if (fn == FN.printRecItemFuel)
+                        Print(connection, "  SPECIAL TAX " + Money(f.Bcd()));
                     break;
                 }
                 case FN.printRecItemAdjustment:
@@ -646,19 +650,6 @@ namespace Lanvarel.MSTAR.HidLib
                     RequireSale();
                     Print(connection, "TAX ID " + Strings(connection, rc, 1)[0]);
                     break;
-                case FN.printRecItemFuel:
-                {
-                    RequireSale();
-                    long price = f.Bcd(), quantity = f.Bcd();
-                    f.U32();
-                    long unitPrice = f.Bcd(), specialTax = f.Bcd();
-                    var s = isVoid ? Strings(connection, rc, 1).Concat(new[] { "" }).ToArray() : Strings(connection, rc, 2);
-                    _total += isVoid ? -price : price;
-                    Print(connection, (isVoid ? "VOID " : "") + s[0] + " " + Quantity(quantity) + " " + s[1] + " x " + Money(unitPrice) +
-                                      " = " + Money(isVoid ? -price : price));
-                    Print(connection, "  SPECIAL TAX " + Money(specialTax));
-                    break;
-                }
                 case FN.printRecRefund:
                 {
                     RequireSale();

@@ -18,15 +18,13 @@ namespace MStar.Tests
         {
             using (var printer = new TestPrinter())
             {
-                var functions = new List<string>();
-                printer.Device.DeviceRawDbgEvent += (s, e) => { lock (functions) functions.Add(Encoding.ASCII.GetString(e.Line).TrimEnd('\0')); };
                 printer.Device.Enabled = false;
                 printer.Device.GetDate();
                 printer.Device.Enabled = true;
                 printer.Device.GetPropertyNum(1);
 
-                TestPrinter.Until(() => { lock (functions) return functions.Contains("GetPropertyNum"); }, "GetPropertyNum");
-                Assert.DoesNotContain("getDate", functions);
+                TestPrinter.Until(() => printer.Functions.Contains("GetPropertyNum"), "GetPropertyNum");
+                Assert.Equal(new[] { "open", "GetPropertyNum" }, printer.Functions);
 
                 printer.Device.Close();
                 printer.Device.Start(printer.Path);

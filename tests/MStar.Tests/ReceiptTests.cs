@@ -49,14 +49,12 @@ namespace MStar.Tests
         {
             using (var printer = new TestPrinter(new Version(1, 0, build)))
             {
-                var functions = new System.Collections.Generic.List<string>();
-                printer.Device.DeviceRawDbgEvent += (s, e) => { lock (functions) functions.Add(System.Text.Encoding.ASCII.GetString(e.Line).TrimEnd('\0')); };
                 printer.Device.BeginFiscalReceipt(false);
                 printer.Device.PrintRecItem("Tea", 1.25m, 1m, 1, 1.25m, "");
                 printer.Device.PrintRecTotal(1.25m, 1.25m, "1");
 
                 Assert.Equal("Card 1.25", printer.WaitForLine("Card"));
-                TestPrinter.Until(() => { lock (functions) return functions.Contains(function); }, function);
+                TestPrinter.Until(() => printer.Functions.Contains(function), function);
             }
         }
 

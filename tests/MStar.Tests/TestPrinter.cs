@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Lanvarel.MSTAR;
 using Lanvarel.MSTAR.Explorer;
@@ -19,6 +20,7 @@ namespace MStar.Tests
         public readonly MStarExplorer Explorer = new MStarExplorer();
         public readonly MStarDevice Device;
         private readonly List<string> _lines = new List<string>();
+        private readonly List<string> _functions = new List<string>();
 
         public TestPrinter(Version firmware = null)
         {
@@ -29,6 +31,7 @@ namespace MStar.Tests
             var info = Explorer.GetDevices().Cast<DeviceInfo>().Single(i => i.HardwarePath == Path);
             Device = Explorer.CreateInstance(info);
             Device.DeviceLogEvent += (s, e) => { lock (_lines) _lines.Add(e.Line); };
+            Device.DeviceRawDbgEvent += (s, e) => { lock (_functions) _functions.Add(Encoding.ASCII.GetString(e.Line).TrimEnd('\0')); };
             Device.Start(info.HardwarePath);
             Device.Open();
             Device.Enabled = true;
@@ -47,6 +50,14 @@ namespace MStar.Tests
             string line = null;
             Until(() => (line = Lines.FirstOrDefault(l => l.StartsWith(text))) != null, text);
             return line;
+        }
+
+        /// <summary>
+        /// The functions the printer reported handling, from its DBG reports.
+        /// </summary>
+        public string[] Functions
+        {
+            get { lock (_functions) return _functions.ToArray(); }
         }
 
         public static void Until(Func<bool> condition, string what)
