@@ -216,7 +216,9 @@ namespace Lanvarel.MSTAR.HidLib
 
         /// <summary>
         /// Mono wraps only descriptors that it opened itself, so the slave is opened with a
-        /// FileStream whose handle is then left to the driver, never closed here.
+        /// FileStream whose handle is then left to the driver, never closed here. It is shared as
+        /// the driver's CreateFile shares it: Mono may still count a closed terminal of the same
+        /// number as open.
         /// </summary>
         public PtyConnection(SimulatedPrinter printer)
         {
@@ -225,7 +227,7 @@ namespace Lanvarel.MSTAR.HidLib
             if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0)
                 throw new IOException("No pseudo-terminal for the simulated printer.");
             fcntl(_master, F_SETFL, O_NONBLOCK);
-            var slave = new FileStream(Marshal.PtrToStringAnsi(ptsname(_master)), FileMode.Open, FileAccess.ReadWrite);
+            var slave = new FileStream(Marshal.PtrToStringAnsi(ptsname(_master)), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
             Handle = slave.SafeFileHandle.DangerousGetHandle();
             var termios = new byte[256];
             tcgetattr((int)Handle, termios);

@@ -139,6 +139,7 @@ namespace MStar.Tests
                 MStarStandIn.SetPrinterStatus(printer.Path, 0x0800);
 
                 Assert.Equal("POS Касса CASHIER 1", printer.WaitForLine("POS"));
+                TestPrinter.Until(() => { lock (raw) return raw.Count > 0; }, "raw line");
                 lock (raw)
                     Assert.Equal(new byte[] { 0xCA, 0xE0, 0xF1, 0xF1, 0xE0 }, raw.Single().Skip(4).Take(5).ToArray());
                 TestPrinter.Until(() => state != null && status != null, "printer state and status");

@@ -49,7 +49,7 @@ namespace MStar.Tests
             Unplug(info);
 
             lock (_removed)
-                Assert.Equal(MStarExplorer.HardwareIds[1], _removed.Single().HardwareId);
+                Assert.Equal(MStarExplorer.HardwareIds[1], _removed.Single(d => d.HardwarePath == info.HardwarePath).HardwareId);
         }
 
         [Fact]
