@@ -22,6 +22,16 @@ namespace MStar.Tests
         private readonly List<string> _lines = new List<string>();
         private readonly List<string> _functions = new List<string>();
 
+        /// <summary>
+        /// Mono runs each RegisterWaitForSingleObject wait on a pool worker, every device keeps
+        /// one for the life of the process, and the pool adds workers slowly: without a higher
+        /// minimum, reads and timers wait seconds for a worker.
+        /// </summary>
+        static TestPrinter()
+        {
+            ThreadPool.SetMinThreads(200, 200);
+        }
+
         public TestPrinter(Version firmware = null)
         {
             Path = MStarStandIn.Plug(MStarStandIn.DefaultHardwareId);
