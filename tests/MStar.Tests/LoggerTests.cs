@@ -25,14 +25,18 @@ namespace MStar.Tests
                 SyncLogger.Info("LoggerTests", "second message");
                 SyncLogger.Close();
 
-                var text = File.ReadAllText(Directory.GetFiles(folder, "mstar(*).txt").Single());
+                // Other threads that log may open a new file after Close.
+                var text = Directory.GetFiles(folder, "mstar(*).txt").Select(File.ReadAllText).Single(t => t.Contains("first message"));
                 Assert.Contains("LoggerTests]\tfirst message", text);
                 Assert.Contains("LoggerTests]\tsecond message", text);
                 Assert.Contains("=== Logging stopped at:", text);
             }
             finally
             {
+                using (var key = Registry.LocalMachine.CreateSubKey(SyncLogger.RegistryPath))
+                    key.SetValue("Enabled", 0, RegistryValueKind.DWord);
                 SyncLogger.Enabled = false;
+                SyncLogger.Close();
                 Registry.LocalMachine.DeleteSubKeyTree(SyncLogger.RegistryPath);
                 Directory.Delete(folder, true);
             }
