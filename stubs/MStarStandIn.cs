@@ -432,6 +432,9 @@ namespace Lanvarel.MSTAR.HidLib
             }
             catch (RefusedException ex)
             {
+                // A refused request's strings are dropped with it.
+                connection.Drain();
+                connection.Strings.Clear();
                 connection.Staged.Clear();
                 connection.Answer = new byte[MStarStandIn.ReportLength];
                 connection.Answer[0] = 1;

@@ -124,9 +124,10 @@ namespace MStar.Tests
             using (var printer = new TestPrinter())
             {
                 var d = printer.Device;
-                Assert.Equal(MStarStandIn.ErrWrongState, Assert.Throws<MStarStateException>(() => d.PrintRecItem("Tea", 1m, 1m, 1, 1m, "")).ErrorCode);
+                Assert.Equal(MStarStandIn.ErrWrongState, Assert.Throws<MStarStateException>(() => d.PrintRecItem("Pear", 1.10m, 1m, 1, 1.10m, "pc")).ErrorCode);
                 d.BeginFiscalReceipt(false);
                 d.PrintRecItem("Tea", 1m, 1m, 1, 1m, "");
+                printer.WaitForLine("Tea ");
                 Assert.Equal(MStarStandIn.ErrNotPaid, Assert.Throws<MStarStateException>(() => d.EndFiscalReceipt(false)).ErrorCode);
                 Assert.Equal(MStarStandIn.ErrWrongState, Assert.Throws<MStarStateException>(() => d.PrintZReport()).ErrorCode);
             }
