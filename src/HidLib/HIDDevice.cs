@@ -180,6 +180,10 @@ namespace Lanvarel.MSTAR.HidLib
                 {
                     // Operation was cancelled, its OK
                 }
+                catch (ObjectDisposedException)
+                {
+                    // Mono ends a read cut off by closing the handle this way
+                }
                 catch (IOException ex)
                 {
                     // An I/O error usually means the device was removed; the default handler

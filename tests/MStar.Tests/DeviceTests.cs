@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using Lanvarel.MSTAR;
+using Lanvarel.MSTAR.Explorer;
 using Lanvarel.MSTAR.HidLib;
 using Lanvarel.NETMF.MSTAR.UPOS;
 using Xunit;
@@ -30,6 +32,53 @@ namespace MStar.Tests
                 printer.Device.Start(printer.Path);
                 printer.Device.Open();
                 Assert.Equal(0, printer.Device.GetPropertyNum(1));
+            }
+        }
+
+        /// <summary>
+        /// A program that starts its device again after each Close. The test host asks Mono to
+        /// drop an exception that escapes on a pool thread, where a program ends, so the test runs
+        /// this one in a process of its own.
+        /// </summary>
+        public static int Main()
+        {
+            var explorer = new MStarExplorer();
+            var info = explorer.GetDevices()[0];
+            using (var device = explorer.CreateInstance(info))
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    device.Start(info.HardwarePath);
+                    device.Open();
+                    device.Enabled = true;
+                    device.PrintXReport();
+                    Thread.Sleep(200);
+                    device.Close();
+                }
+                device.Start(info.HardwarePath);
+                Console.WriteLine(device.GetDate());
+                device.Close();
+            }
+            return 0;
+        }
+
+        [Fact]
+        public void StartingAgainAfterCloseKeepsTheDeviceAnswering()
+        {
+            var start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(DeviceTests).Assembly.CodeBase).LocalPath + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (var program = Process.Start(start))
+            {
+                var output = program.StandardOutput.ReadToEndAsync();
+                var error = program.StandardError.ReadToEnd();
+                program.WaitForExit();
+
+                Assert.True(program.ExitCode == 0, error);
+                Assert.True((DateTime.Now - DateTime.Parse(output.Result)).Duration() < TimeSpan.FromHours(1), output.Result);
             }
         }
 
