@@ -73,12 +73,13 @@ namespace MStar.Tests
             };
             using (var program = Process.Start(start))
             {
-                var output = program.StandardOutput.ReadToEndAsync();
+                // The program writes one line, too little to fill its pipe while stderr is read.
                 var error = program.StandardError.ReadToEnd();
+                var output = program.StandardOutput.ReadToEnd();
                 program.WaitForExit();
 
                 Assert.True(program.ExitCode == 0, error);
-                Assert.True((DateTime.Now - DateTime.Parse(output.Result)).Duration() < TimeSpan.FromHours(1), output.Result);
+                Assert.True((DateTime.Now - DateTime.Parse(output)).Duration() < TimeSpan.FromHours(1), output);
             }
         }
 
