@@ -156,14 +156,20 @@ namespace Lanvarel.MSTAR
         }
 
         /// <summary>
-        /// The open request is wrapped between OPEN_HID and CLOSE_HID. If the request throws,
-        /// Enabled stays true and CLOSE_HID is not sent.
+        /// The open request is wrapped between OPEN_HID and CLOSE_HID. CLOSE_HID is sent and
+        /// Enabled cleared even when the request throws.
         /// </summary>
         public void Open()
         {
             Enabled = true;
-            Request<MSTARTK_STACK_open>(new MSTARTK_STACK_open());
-            Enabled = false;
+            try
+            {
+                Request<MSTARTK_STACK_open>(new MSTARTK_STACK_open());
+            }
+            finally
+            {
+                Enabled = false;
+            }
         }
 
         public void Dispose()
@@ -389,9 +395,9 @@ namespace Lanvarel.MSTAR
 
         /// <summary>
         /// Keeps reading chunks while each decoded chunk is exactly bufferLength characters long,
-        /// taking a full chunk to mean more text follows. A shorter chunk ends the string. Because
-        /// the comparison counts characters, a multi-byte IOEncoding can make a chunk's character
-        /// count differ from its byte length.
+        /// taking a full chunk to mean more text follows. A shorter chunk, or a bufferLength of
+        /// zero, ends the string. Because the comparison counts characters, a multi-byte
+        /// IOEncoding can make a chunk's character count differ from its byte length.
         /// </summary>
         private string ReadString(int bufferLength)
         {
@@ -403,7 +409,7 @@ namespace Lanvarel.MSTAR
                 _ioDevice.Read(out buf);
                 item = LocalToUnicode(buf);
                 res += item;
-            } while (item.Length == bufferLength);
+            } while (bufferLength != 0 && item.Length == bufferLength);
             return res;
         }
 

@@ -105,7 +105,7 @@ namespace Lanvarel.MSTAR
             int itemsInBlock = featureSize / itemTypeSize;
             // The ceiling covers a final partial block. With itemCount zero the loop never runs
             // and an empty array is returned.
-            int blockCount = (int)Math.Ceiling(itemCount / ((double)featureSize / (double)itemTypeSize));
+            int blockCount = (int)Math.Ceiling(itemCount / (double)itemsInBlock);
             var buffer = RawSerialiser.RawSerializeEx(report, FeatureReportLength);
             var itembuffer = new byte[itemTypeSize];
             // The same buffer is reused for each block, so the header serialized once stays at the
@@ -161,6 +161,8 @@ namespace Lanvarel.MSTAR
 
             if (type.IsSubclassOf(typeof(Report)))
             {
+                // The request carries the type's own report ID.
+                buffer = RawSerialiser.RawSerializeEx(Activator.CreateInstance(type, true), buffer.Length);
                 if (!NativeMethods.HidD_GetFeature(_mHHandle, buffer, buffer.Length))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
             }

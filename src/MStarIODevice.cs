@@ -30,6 +30,7 @@ namespace Lanvarel.MSTAR
         bool _disposed;
         readonly EventWaitHandle _deviceRemovedEvent;
         readonly EventWaitHandle _deviceIdleEvent;
+        readonly RegisteredWaitHandle _processInputWait;
 
         public MStarIODevice(DeviceInfo info)
         {
@@ -107,8 +108,8 @@ namespace Lanvarel.MSTAR
                     }
                 };
             // A timeout of -1 waits forever, and executeOnlyOnce false keeps the callback
-            // registered for every release.
-            ThreadPool.RegisterWaitForSingleObject(_internalDevice.ProcessInputQueue, processWorker, null, -1, false);
+            // registered for every release until Dispose.
+            _processInputWait = ThreadPool.RegisterWaitForSingleObject(_internalDevice.ProcessInputQueue, processWorker, null, -1, false);
         }
 
         internal DeviceInfo Info
@@ -282,6 +283,8 @@ namespace Lanvarel.MSTAR
             {
                 _physicalDeviceInfo.Dispose();
                 _internalDevice.Dispose();
+                _processInputWait.Unregister(null);
+                _internalDevice.ProcessInputQueue.Close();
                 _deviceRemovedEvent.Close();
                 _deviceIdleEvent.Close();
             }

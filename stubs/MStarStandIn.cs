@@ -335,8 +335,8 @@ namespace Lanvarel.MSTAR.HidLib
         public Version Firmware = new Version(1, 0, 51);
         public ushort Status;
 
-        private readonly string[] _paymentLines = { "Cash", "Card", null, "Credit", null, null, null, null };
-        private readonly SortedDictionary<int, int> _properties = new SortedDictionary<int, int> { { 1, 0 }, { 2, 0 }, { 3, 1 }, { 10, 0 }, { 11, 0 } };
+        private readonly string[] _paymentLines = { "Cash", "Card", null, "Credit", "", null, null, null };
+        private readonly SortedDictionary<int, int> _properties = new SortedDictionary<int, int>(Enumerable.Range(10, 22).ToDictionary(i => i, i => 0)) { { 1, 0 }, { 2, 0 }, { 3, 1 } };
         private TimeSpan _clockOffset;
         private ushort _lastError;
 

@@ -16,9 +16,11 @@ namespace Lanvarel.MSTAR.Explorer
     internal sealed class DeviceExplorer : IDisposable
     {
         /// <summary>
-        /// Last constructed instance. CreateExplorer returns it, so every later caller shares it.
+        /// Instance built by CreateExplorer, published once fully constructed. Every later caller
+        /// shares it until it is disposed.
         /// </summary>
         private static volatile DeviceExplorer _sDeviceExplorer = null;
+        private static readonly object CreateExplorerSyncRoot = new object();
 
         /// <summary>
         /// Static weak references to device objects, shared across instances and guarded by
@@ -34,6 +36,7 @@ namespace Lanvarel.MSTAR.Explorer
         private readonly List<WeakReference> _ecrExplorers = null;
         private readonly PhysicalDeviceInfo _physicalDeviceInfo = null;
         private readonly AutoResetEvent _ecrExplorersEvent = null;
+        private readonly RegisteredWaitHandle _ecrExplorersWait;
         private readonly string[] _hardwareIds;
 
         internal struct HardwareId
@@ -58,9 +61,6 @@ namespace Lanvarel.MSTAR.Explorer
             _ecrExplorerSyncRoot = new object();
             _ecrExplorers = new List<WeakReference>();
             _ecrExplorersEvent = new AutoResetEvent(false);
-
-            // Published before the rest of the constructor runs.
-            _sDeviceExplorer = this;
 
             _physicalDeviceInfo = new PhysicalDeviceInfo();
             _hardwareIds = hardwareIds;
@@ -94,9 +94,9 @@ namespace Lanvarel.MSTAR.Explorer
                 }
             };
 
-            // executeOnlyOnce is false, so the callback repeats until the wait is unregistered.
+            // executeOnlyOnce is false, so the callback repeats until Dispose unregisters the wait.
             // TimeSpan(0, 10, 0) is 10 minutes.
-            ThreadPool.RegisterWaitForSingleObject(_ecrExplorersEvent, methodTarget, null, new TimeSpan(0, 10, 0), false);
+            _ecrExplorersWait = ThreadPool.RegisterWaitForSingleObject(_ecrExplorersEvent, methodTarget, null, new TimeSpan(0, 10, 0), false);
 
             SyncLogger.Info("Explorer","Leaving Explorer constructor.");
         }
@@ -252,7 +252,10 @@ namespace Lanvarel.MSTAR.Explorer
         public void Refresh()
         {
             _physicalDeviceInfo.BuildDeviceList(NativeMethods.HIDGuid);
-            CreatedObjects.Clear();
+            lock (LoadedServiceObjectsSyncRoot)
+            {
+                CreatedObjects.Clear();
+            }
         }
 
         /// <summary>
@@ -315,7 +318,10 @@ namespace Lanvarel.MSTAR.Explorer
         public static DeviceExplorer CreateExplorer(string[] hardwareIds)
         {
             SyncLogger.Info("Explorer","In CreateExplorer.");
-            return _sDeviceExplorer ?? new DeviceExplorer(hardwareIds);
+            lock (CreateExplorerSyncRoot)
+            {
+                return _sDeviceExplorer ?? (_sDeviceExplorer = new DeviceExplorer(hardwareIds));
+            }
         }
 
         /// <summary>
@@ -361,7 +367,8 @@ namespace Lanvarel.MSTAR.Explorer
 	    private bool _disposed = false;
 	    /// <summary>
 	    /// _disposed is set first so that the call on _sDeviceExplorer, when it is this instance,
-	    /// returns at once. The finalizer path touches no managed objects.
+	    /// returns at once; the field is then cleared, so CreateExplorer builds a new instance. The
+	    /// finalizer path touches no managed objects.
 	    /// </summary>
 	    private void Dispose(bool disposing)
 	    {
@@ -370,6 +377,8 @@ namespace Lanvarel.MSTAR.Explorer
 		    if (disposing) 
 		    {
 			    _sDeviceExplorer.Dispose();
+			    _sDeviceExplorer = null;
+				_ecrExplorersWait.Unregister(null);
 				_ecrExplorersEvent.Close();
 				_physicalDeviceInfo.Dispose();
 		    }

@@ -158,12 +158,12 @@ namespace Lanvarel.MSTAR.HidLib
             {
                 try
                 {
-                    if (_mOFile != null)
-                    {
-                        // EndRead throws here when the handle was closed or the device removed,
-                        // which routes to the catch blocks below.
-                        _mOFile.EndRead(iResult);
-                    }
+                    // After CloseHandles the read was cut off and its buffer holds no report.
+                    if (_mOFile == null)
+                        return;
+                    // EndRead throws here when the handle was closed or the device removed,
+                    // which routes to the catch blocks below.
+                    _mOFile.EndRead(iResult);
 
                     try
                     {
@@ -254,19 +254,15 @@ namespace Lanvarel.MSTAR.HidLib
         }
 
         /// <summary>
-        /// Sends feature report to the device
+        /// Sends output report to the device
         /// </summary>
         /// <param name="oOutRep">Device report structure</param>
         protected void  SetOutput(Object oOutRep)
         {
-            // This is serialized to the output report length but still sent through
-            // HidD_SetFeature.
+            // Serialized to the output report length and written as one output report.
             var arrFtrRep = RawSerialiser.RawSerializeEx(oOutRep, OutputReportLength);
 
-            if (!HidD_SetFeature(_mHHandle, arrFtrRep, arrFtrRep.Length))
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
-            }
+            Write(arrFtrRep, 0, arrFtrRep.Length);
         }
 
         /// <summary>

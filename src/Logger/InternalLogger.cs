@@ -178,17 +178,13 @@ namespace Lanvarel.MSTAR.Logger
 
                         // Enabled is true unless the registry value Enabled is a DWORD equal to 0;
                         // a missing or non-integer value enables logging.
-                        if (!Enabled)
-                        {
-                            var val = rk.GetValue(@"Enabled");
-                            if (val == null || !(val is int) || ((int)val) != 0)
-                            { Enabled = true; }
-                        }
+                        var val = rk.GetValue(@"Enabled");
+                        Enabled = val == null || !(val is int) || ((int)val) != 0;
                         
                         var dwordValue = ReadDwordValue(rk, @"MaxLogFileSizeMB");
                         // A size of 0 or an unreadable value keeps the default; for example 5
                         // gives 5 * 1024 * 1024 = 5242880 bytes.
-                        if (dwordValue > 0) _logFileMaxSize = dwordValue * 1024 * 1024;
+                        if (dwordValue > 0) _logFileMaxSize = dwordValue * 1024L * 1024;
                     }
                 }
 

@@ -155,7 +155,7 @@ namespace Lanvarel.MSTAR.Logger
                     lock (SyncRoot)
                     {
                         //It can be set externally - via AppDomain.SetData..Do not re-create it
-                        var s = AppDomain.CurrentDomain.GetData(@"InternalLoggerInstance") as InternalLogger;
+                        var s = _instance ?? AppDomain.CurrentDomain.GetData(@"InternalLoggerInstance") as InternalLogger;
 
                         /* create one only if it has not been already created as a result
                          * of us being in AppDomain which has logger already preset

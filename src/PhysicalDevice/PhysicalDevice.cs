@@ -55,7 +55,7 @@ namespace Lanvarel.MSTAR.PhysicalDevice
 
         public string PhysicalDeviceObjectName
         {
-            get { return _physicaldeviceobjectname ?? (_physicaldeviceobjectname = PhysicalDeviceInfo.GetDeviceProperty(_devicePath, PhysicalDeviceInfo.DeviceRegistryProperties.SPDRP_PHYSICAL_DEVICE_OBJECT_NAME)); }
+            get { return _physicaldeviceobjectname ?? (_physicaldeviceobjectname = PhysicalDeviceInfo.GetDeviceProperty(_devicePath, PhysicalDeviceInfo.DeviceRegistryProperties.SPDRP_PHYSICAL_DEVICE_OBJECT_NAME).Replace("\0", "")); }
         }
     }
 }

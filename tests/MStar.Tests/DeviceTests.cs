@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Lanvarel.MSTAR;
 using Lanvarel.MSTAR.Explorer;
 using Lanvarel.MSTAR.HidLib;
@@ -103,7 +104,7 @@ namespace MStar.Tests
                 printer.Device.SetPropertyNum(2, 42);
 
                 Assert.Equal(42, printer.Device.GetPropertyNum(2));
-                Assert.Equal(new[] { 1, 2, 3, 10, 11 }, printer.Device.PropertyIntList);
+                Assert.Equal(new[] { 1, 2, 3 }.Concat(Enumerable.Range(10, 22)), printer.Device.PropertyIntList);
                 Assert.Equal("MStar-TK fiscal printer", printer.Device.DeviceDescription);
             }
         }
@@ -115,6 +116,9 @@ namespace MStar.Tests
             {
                 Assert.Equal("Card", printer.Device.GetPaymentLine(1));
                 Assert.Equal("", printer.Device.GetPaymentLine(2));
+                var empty = Task.Run(() => printer.Device.GetPaymentLine(4));
+                Assert.True(empty.Wait(TimeSpan.FromSeconds(10)), "the empty payment line is read without end");
+                Assert.Equal("", empty.Result);
                 Assert.Equal("Cash, Card, Credit", printer.Device.PredefinedPaymentLines);
 
                 var ex = Assert.Throws<MStarStateException>(() => printer.Device.GetPaymentLine(8));

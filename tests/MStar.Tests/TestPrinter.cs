@@ -24,7 +24,7 @@ namespace MStar.Tests
 
         /// <summary>
         /// Mono runs each RegisterWaitForSingleObject wait on a pool worker, every device keeps
-        /// one for the life of the process, and the pool adds workers slowly: without a higher
+        /// one until it is disposed, and the pool adds workers slowly: without a higher
         /// minimum, reads and timers wait seconds for a worker.
         /// </summary>
         static TestPrinter()
