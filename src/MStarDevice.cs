@@ -81,7 +81,7 @@ namespace Lanvarel.MSTAR
                 {
                     _firmwareVersion = ReadIODevice<MSTAR_TK_VERSION>(
                         MSTAR_TK_RW.FLASH, FLASH_VERSION_ADDRESS).Value;
-                    MSTAR.Logger.SyncLogger.Info("MStarDevice.FirmwareVersion", _firmwareVersion.ToString());
+                    SyncLogger.Info("MStarDevice.FirmwareVersion", _firmwareVersion.ToString());
                 }
                 return _firmwareVersion;
             }

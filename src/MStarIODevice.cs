@@ -360,8 +360,7 @@ namespace Lanvarel.MSTAR
         {
             if (eventDelegate == null)
                 return true;
-            var oPList = new object[] { this, e };
-            return Invoke(eventDelegate, oPList);  
+            return Invoke(eventDelegate, new object[] { this, e });
         }
 
         internal bool FireDeviceStatusUpdateEvent(DeviceStatusUpdateEventArgs e)

@@ -22,8 +22,7 @@ namespace Lanvarel.MSTAR
 
         internal static T RawDeserializeEx<T>(byte[] rawdatas)
         {
-            var anytype = typeof(T);
-            return (T) RawDeserializeEx(rawdatas, anytype);
+            return (T) RawDeserializeEx(rawdatas, typeof(T));
         }
 
         internal static object RawDeserializeEx(byte[] rawdatas, Type anytype)

@@ -56,8 +56,7 @@ namespace Lanvarel.MSTAR.Explorer
             try
             {
                 SyncLogger.Info("Explorer","Entering CreateInstance()");
-                MStarDevice sio = new MStarDevice(info);
-                d = sio;
+                d = new MStarDevice(info);
 
 
             }

@@ -109,9 +109,9 @@ namespace Lanvarel.MSTAR.HidLib
                     // all buffers below are sized from them.
                     HidP_GetCaps(ppData, out oCaps);
 
-                    FeatureReportLength = (int)oCaps.FeatureReportByteLength;
-                    InputReportLength = (int)oCaps.InputReportByteLength;
-                    OutputReportLength = (int)oCaps.OutputReportByteLength;
+                    FeatureReportLength = oCaps.FeatureReportByteLength;
+                    InputReportLength = oCaps.InputReportByteLength;
+                    OutputReportLength = oCaps.OutputReportByteLength;
 
                     // The stream buffer size matches one output report, so each Write is sent as
                     // one whole report.

@@ -468,9 +468,9 @@ namespace Lanvarel.NETMF.MSTAR
             {
                 get
                 {
-                    // Each component is cast to an unsigned type, so none can be negative. The
-                    // fourth component is always 0.
-                    return new Version((byte)_version, (byte)_subVersion, (ushort)_build, 0);
+                    // Each component is unsigned, so none can be negative. The fourth component is
+                    // always 0.
+                    return new Version(_version, _subVersion, _build, 0);
                 }
             }
 
@@ -533,7 +533,7 @@ namespace Lanvarel.NETMF.MSTAR
             MSTAR_TK_IO_TYPE _type;
           
             public MSTARTK_REPORT()
-                :this((MSTAR_TK_IO_TYPE)MSTAR_TK_IO_TYPE.VOID)
+                :this(MSTAR_TK_IO_TYPE.VOID)
             {
                 
             }
@@ -571,7 +571,7 @@ namespace Lanvarel.NETMF.MSTAR
             MSTARTK_ERROR_STATE _state;
            
               public MSTARTK_ERROR()
-                  :base((MSTAR_TK_IO_TYPE)MSTAR_TK_IO_TYPE.ERROR)
+                  :base(MSTAR_TK_IO_TYPE.ERROR)
               {
 
               }
@@ -628,7 +628,7 @@ namespace Lanvarel.NETMF.MSTAR
             /// be filled by unmarshalling.
             /// </summary>
             protected MSTARTK_STACK_base()
-                : this((MSTAR_TK_OPOS_FN_CODE)MSTAR_TK_OPOS_FN_CODE.unknown, (MSTAR_TK_IO_TYPE)MSTAR_TK_IO_TYPE.VOID)
+                : this(MSTAR_TK_OPOS_FN_CODE.unknown, MSTAR_TK_IO_TYPE.VOID)
             {
             }
 
