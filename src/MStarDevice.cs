@@ -251,16 +251,16 @@ namespace Lanvarel.MSTAR
             int index;
             if (timeout == -1)
             {
-                // 0x102 is WaitHandle.WaitTimeout. After one 200 ms wait the loop keeps polling
-                // with a zero timeout and calls Application.DoEvents between polls, so the UI
-                // thread stays responsive while the device works.
+                // After one 200 ms wait the loop keeps polling with a zero timeout and calls
+                // Application.DoEvents between polls, so the UI thread stays responsive while the
+                // device works.
                 index = WaitHandle.WaitAny(handles, 200, false);
-                if (index == 0x102)
-                    while (index == 0x102)
+                if (index == WaitHandle.WaitTimeout)
+                    while (index == WaitHandle.WaitTimeout)
                     {
                         Application.DoEvents();
                         index = WaitHandle.WaitAny(handles, 0, false);
-                        if (index != 0x102)
+                        if (index != WaitHandle.WaitTimeout)
                             break;
                     }
             }
@@ -274,7 +274,7 @@ namespace Lanvarel.MSTAR
             switch (index)
             {
                 case 1: throw new OperationCanceledException();
-                case 0x102: throw new TimeoutException();
+                case WaitHandle.WaitTimeout: throw new TimeoutException();
             }
             return GetResponse<T>();
         }

@@ -396,9 +396,9 @@ namespace Lanvarel.MSTAR
                     {
                         var statusreport = RawSerialiser.RawDeserializeEx<MStarConst.MSTARTK_UPOS_STATUS_REPORT>(inputBuffer);
                         var status = statusreport.Status;
-                        // A clear 0x100 bit marks the device idle. The event is set before
+                        // A clear busy bit marks the device idle. The event is set before
                         // subscribers are notified, so they can see it.
-                        if (((ushort)status.UPOSBits & 0x100) == 0)//Idle
+                        if ((status.UPOSBits & MStarConst.MSTARTK_STATUS_BITS.bBusy) == 0)//Idle
                         {
                             _deviceIdleEvent.Set();
                         }

@@ -30,7 +30,7 @@ namespace Lanvarel.MSTAR
         {
             // Bit 0x0800 of PrinterStatus; each flag below tests one bit, e.g. status 0x1800 gives
             // both RecEmpty and RecNearEnd true.
-            get { return ((ushort)_status.PrinterStatus & 0x0800) != 0; }         
+            get { return (_status.PrinterStatus & MStarConst.MSTARTK_PRINTER_STATUS_BITS.bRecEmpty) != 0; }         
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Lanvarel.MSTAR
         public bool RecNearEnd
         {
             // Near end still allows printing until the empty bit 0x0800 is set.
-            get { return ((ushort)_status.PrinterStatus & 0x1000) != 0; }
+            get { return (_status.PrinterStatus & MStarConst.MSTARTK_PRINTER_STATUS_BITS.bRecNearEnd) != 0; }
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace Lanvarel.MSTAR
         {
             // Cover open is the lowest flag used here, 0x0100; bits below it are not read by this
             // class.
-            get { return ((ushort)_status.PrinterStatus & 0x0100) != 0; }
+            get { return (_status.PrinterStatus & MStarConst.MSTARTK_PRINTER_STATUS_BITS.bCoverOpen) != 0; }
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace Lanvarel.MSTAR
         /// </summary>
         public bool JrnEmpty
         {
-            get { return ((ushort)_status.PrinterStatus & 0x0200) != 0; }
+            get { return (_status.PrinterStatus & MStarConst.MSTARTK_PRINTER_STATUS_BITS.bJrnEmpty) != 0; }
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace Lanvarel.MSTAR
         /// </summary>
         public bool JrnNearEnd
         {
-            get { return ((ushort)_status.PrinterStatus & 0x0400) != 0; }
+            get { return (_status.PrinterStatus & MStarConst.MSTARTK_PRINTER_STATUS_BITS.bJrnNearEnd) != 0; }
         }
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace Lanvarel.MSTAR
         public bool IsSlpEmpty
         {
             // Slip flags use the top bits 0x2000 and 0x4000; 0x8000 is not read here.
-            get { return ((ushort)_status.PrinterStatus & 0x2000) != 0; }
+            get { return (_status.PrinterStatus & MStarConst.MSTARTK_PRINTER_STATUS_BITS.bSlpEmpty) != 0; }
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace Lanvarel.MSTAR
         /// </summary>
         public bool SlpNearEnd
         {
-            get { return ((ushort)_status.PrinterStatus & 0x4000) != 0; }
+            get { return (_status.PrinterStatus & MStarConst.MSTARTK_PRINTER_STATUS_BITS.bSlpNearEnd) != 0; }
         }
     }
 }
