@@ -442,7 +442,7 @@ namespace Lanvarel.MSTAR
         {
             var offset = 0;
             var useBytes = 0;
-            Array.ForEach(_flashPagesInfo, _flashPageInfo => useBytes += _flashPageInfo.Length);
+            Array.ForEach(_flashPagesInfo, flashPageInfo => useBytes += flashPageInfo.Length);
             var flashData = new byte[useBytes];
             var i = 0;
             foreach (var flashPageInfo in _flashPagesInfo)
@@ -563,10 +563,10 @@ namespace Lanvarel.MSTAR
                 {
                     _propertyIntList = new List<int>();
                     var allRanges = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PROPERTY_NUM, 0, 0));
-                    foreach (MSTARTK_OPOS_PROPERTY_RANGE strangeProps in _ioDevice.ReadArray<MSTARTK_OPOS_PROPERTY_RANGE>(allRanges.Length, null))
+                    foreach (MSTARTK_OPOS_PROPERTY_RANGE propRange in _ioDevice.ReadArray<MSTARTK_OPOS_PROPERTY_RANGE>(allRanges.Length, null))
                     {
                         // The third argument is the range width Last - First.
-                        var numRanges = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PROPERTY_RANGE, strangeProps.First, strangeProps.Last - strangeProps.First));
+                        var numRanges = Request<MSTARTK_STACK_Read>(new MSTARTK_STACK_Read(MSTAR_TK_RW.PROPERTY_RANGE, propRange.First, propRange.Last - propRange.First));
                         foreach (MSTARTK_OPOS_PROPERTY_NUM num in _ioDevice.ReadArray<MSTARTK_OPOS_PROPERTY_NUM>(numRanges.Length, null))
                         {
                             if ((int)OPOS_OP_CUST_PROPERTY.END != num.PropIndex)

@@ -112,7 +112,7 @@ namespace Lanvarel.MSTAR
             // front of every request.
             while (blockCount-- != 0)
             {
-                if (!NativeMethods.HidD_GetFeature(_mHHandle, buffer, buffer.Length))
+                if (!NativeMethods.HidD_GetFeature(_handle, buffer, buffer.Length))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
 
                 for (int j = 0; j < itemsInBlock; j++)
@@ -163,7 +163,7 @@ namespace Lanvarel.MSTAR
             {
                 // The request carries the type's own report ID.
                 buffer = RawSerialiser.RawSerializeEx(Activator.CreateInstance(type, true), buffer.Length);
-                if (!NativeMethods.HidD_GetFeature(_mHHandle, buffer, buffer.Length))
+                if (!NativeMethods.HidD_GetFeature(_handle, buffer, buffer.Length))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
             }
             else
@@ -181,19 +181,19 @@ namespace Lanvarel.MSTAR
         internal void Read(ref byte[] buffer, int typeSize, int bCount, ref int nOffset, object state)
         {
             var report = GetInputReport();
-            int readSize = Marshal.SizeOf(report);
-            int payloadSize = FeatureReportLength - readSize;
+            int reportSize = Marshal.SizeOf(report);
+            int payloadSize = FeatureReportLength - reportSize;
             var readbuf = RawSerialiser.RawSerializeEx(report, FeatureReportLength);
             int pos = 0;
             while (typeSize != 0)
             {
-                if (!NativeMethods.HidD_GetFeature(_mHHandle, readbuf, readbuf.Length))
+                if (!NativeMethods.HidD_GetFeature(_handle, readbuf, readbuf.Length))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
 
                 // The last chunk copies only the remaining bytes. For example, 100 bytes with a
                 // 63-byte payload are read as 63 bytes and then 37.
                 int bytesToCopy = (payloadSize < typeSize) ? payloadSize : typeSize;
-                Array.Copy(readbuf, readSize, buffer, pos, bytesToCopy);
+                Array.Copy(readbuf, reportSize, buffer, pos, bytesToCopy);
                 pos += bytesToCopy;
                 typeSize -= bytesToCopy;
 
@@ -201,12 +201,12 @@ namespace Lanvarel.MSTAR
                 // Progress is only reported when a total is given and the worker is running.
                 // nOffset accumulates across calls, so the caller can report one percentage over
                 // several transfers.
-                if (bCount != 0 && MWorker.IsBusy)
+                if (bCount != 0 && Worker.IsBusy)
                 {
                     nOffset += bytesToCopy;
                     // For example, nOffset 300 of bCount 1200 reports 25.
                     var prog = (int) (((float) nOffset/(float) bCount)*100);
-                    MWorker.ReportProgress(prog, state);
+                    Worker.ReportProgress(prog, state);
                 }
             }
         }
@@ -225,13 +225,13 @@ namespace Lanvarel.MSTAR
 
         /// <summary>
         /// Sends typeSize bytes from buffer as successive output reports. Each chunk is copied
-        /// after the report header, at offset writeSize.
+        /// after the report header, at offset reportSize.
         /// </summary>
         internal void Write(byte[] buffer, int typeSize, int bCount, ref int nOffset, object state)
         {
             var report = GetOutputReport();
-            int writeSize = Marshal.SizeOf(report);
-            int payloadSize = OutputReportLength - writeSize;
+            int reportSize = Marshal.SizeOf(report);
+            int payloadSize = OutputReportLength - reportSize;
             var writebuf = RawSerialiser.RawSerializeEx(report, OutputReportLength);
             int pos = 0;
             while (typeSize != 0)
@@ -240,17 +240,17 @@ namespace Lanvarel.MSTAR
 
                 // writebuf is not cleared between chunks, so bytes past bytesToCopy in the last
                 // report still hold data from the previous chunk.
-                Array.Copy(buffer, pos, writebuf, writeSize, bytesToCopy);
+                Array.Copy(buffer, pos, writebuf, reportSize, bytesToCopy);
                 Write(writebuf, 0, writebuf.Length);
                 
                 pos += bytesToCopy;
                 typeSize -= bytesToCopy;
 
-                if (bCount != 0 && MWorker.IsBusy)
+                if (bCount != 0 && Worker.IsBusy)
                 {
                     nOffset += bytesToCopy;
                     var prog = (int) (((float) nOffset/(float) bCount)*100);
-                    MWorker.ReportProgress(prog, state);
+                    Worker.ReportProgress(prog, state);
                 }
             }
         }

@@ -87,7 +87,7 @@ namespace Lanvarel.MSTAR
                                     break;
                                 }
 
-                                ProcessInpitBuffer(oInBuffer);
+                                ProcessInputBuffer(oInBuffer);
                             }
                         }
                         finally
@@ -387,7 +387,7 @@ namespace Lanvarel.MSTAR
         /// Dispatches on the generic report ID and then deserializes the full buffer as the
         /// matching report type. Unknown IDs are ignored.
         /// </summary>
-        private void ProcessInpitBuffer(byte[] inputBuffer)
+        private void ProcessInputBuffer(byte[] inputBuffer)
         {
             var genericreport = RawSerialiser.RawDeserializeEx<Report>(inputBuffer);
             switch ((MStarConst.MSTAR_TK_REPORT_ID)genericreport.ID)

@@ -20,11 +20,11 @@ namespace Lanvarel.MSTAR.HidLib
     {
         #region Variables & Constructor
 
-        private FileStream _mOFile;
-        protected SafeFileHandle _mHHandle;
-        protected BackgroundWorker MWorker = new BackgroundWorker { WorkerReportsProgress = true};
+        private FileStream _file;
+        protected SafeFileHandle _handle;
+        protected BackgroundWorker Worker = new BackgroundWorker { WorkerReportsProgress = true};
         /// <summary>
-        /// Guards _mOFile so the read loop and CloseHandles never touch the stream at the same
+        /// Guards _file so the read loop and CloseHandles never touch the stream at the same
         /// time.
         /// </summary>
         private readonly object _sync = new object();
@@ -63,7 +63,7 @@ namespace Lanvarel.MSTAR.HidLib
             // finalization it may already be collected.
             if (bDisposing)
             {
-                MWorker.Dispose();
+                Worker.Dispose();
             }
             // Handles are closed on both paths, so a device that was never disposed still releases
             // its handle when finalized.
@@ -78,7 +78,7 @@ namespace Lanvarel.MSTAR.HidLib
         {
             // FILE_FLAG_OVERLAPPED is required because the FileStream below is opened as
             // asynchronous; both must agree or BeginRead fails.
-            _mHHandle =
+            _handle =
                 new SafeFileHandle(
                     CreateFile(strPath,
                                GENERIC_WRITE | GENERIC_READ,
@@ -88,7 +88,7 @@ namespace Lanvarel.MSTAR.HidLib
                                FILE_FLAG_OVERLAPPED,
                                IntPtr.Zero), true);
 
-            if (_mHHandle.IsInvalid)
+            if (_handle.IsInvalid)
                 throw (new Win32Exception(Marshal.GetLastWin32Error()));
 
             // Any failure after the handle opens closes it and is swallowed, so callers must check
@@ -96,7 +96,7 @@ namespace Lanvarel.MSTAR.HidLib
             try
             {
                 IntPtr ppData;
-                if (!HidD_GetPreparsedData(_mHHandle, out ppData))
+                if (!HidD_GetPreparsedData(_handle, out ppData))
                 {
                     throw (new Win32Exception(Marshal.GetLastWin32Error()));
                 }
@@ -115,7 +115,7 @@ namespace Lanvarel.MSTAR.HidLib
 
                     // The stream buffer size matches one output report, so each Write is sent as
                     // one whole report.
-                    _mOFile = new FileStream(_mHHandle, FileAccess.ReadWrite, OutputReportLength, true);
+                    _file = new FileStream(_handle, FileAccess.ReadWrite, OutputReportLength, true);
 
                     BeginAsyncRead();
                 }
@@ -127,7 +127,7 @@ namespace Lanvarel.MSTAR.HidLib
             }
             catch
             {
-                _mHHandle.Close();
+                _handle.Close();
             }
         }
         /// <summary>
@@ -140,9 +140,9 @@ namespace Lanvarel.MSTAR.HidLib
 
             lock (_sync)
             {
-                // After CloseHandles sets _mOFile to null, no new read is started, which ends the
+                // After CloseHandles sets _file to null, no new read is started, which ends the
                 // read loop.
-                _mOFile?.BeginRead(arrInBuff, 0, InputReportLength, ReadCompleted, arrInBuff);
+                _file?.BeginRead(arrInBuff, 0, InputReportLength, ReadCompleted, arrInBuff);
             }
         }
         
@@ -159,11 +159,11 @@ namespace Lanvarel.MSTAR.HidLib
                 try
                 {
                     // After CloseHandles the read was cut off and its buffer holds no report.
-                    if (_mOFile == null)
+                    if (_file == null)
                         return;
                     // EndRead throws here when the handle was closed or the device removed,
                     // which routes to the catch blocks below.
-                    _mOFile.EndRead(iResult);
+                    _file.EndRead(iResult);
 
                     try
                     {
@@ -197,10 +197,9 @@ namespace Lanvarel.MSTAR.HidLib
         /// Writes a report to the device
         /// </summary>
         /// <param name="oOutRep">Device specific output report</param>
-        internal void Write(byte[] oOutRep, int typeSize, int nOffset)
+        internal void Write(byte[] oOutRep, int offset, int count)
         {
-            // The second and third arguments are passed to FileStream.Write as offset and count.
-            _mOFile.Write(oOutRep, typeSize, nOffset);
+            _file.Write(oOutRep, offset, count);
         }
 
         /// <summary>
@@ -213,13 +212,13 @@ namespace Lanvarel.MSTAR.HidLib
             var typeSize = Marshal.SizeOf(oR);
             var arrFtrRep = RawSerialiser.RawSerializeEx(oR, FeatureReportLength);
 
-            if (!HidD_GetFeature(_mHHandle, arrFtrRep, arrFtrRep.Length))
+            if (!HidD_GetFeature(_handle, arrFtrRep, arrFtrRep.Length))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
             // The header is the marshalled size of the input report type, so with a 65-byte
             // feature report and a 1-byte header the caller gets 64 bytes.
-            buffer= new byte[FeatureReportLength - Marshal.SizeOf(oR)];
+            buffer= new byte[FeatureReportLength - typeSize];
             Array.Copy(arrFtrRep, typeSize, buffer, 0, buffer.Length);
         }
 
@@ -231,7 +230,7 @@ namespace Lanvarel.MSTAR.HidLib
         {
             var arrFtrRep = RawSerialiser.RawSerializeEx(oFtrRep, FeatureReportLength);
 
-            if (!HidD_SetFeature(_mHHandle, arrFtrRep, arrFtrRep.Length))
+            if (!HidD_SetFeature(_handle, arrFtrRep, arrFtrRep.Length))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -245,7 +244,7 @@ namespace Lanvarel.MSTAR.HidLib
             var oR = GetFeatureReport();
             var arrFtrRep = RawSerialiser.RawSerializeEx(oR, FeatureReportLength);
 
-            if (!HidD_GetFeature(_mHHandle, arrFtrRep, arrFtrRep.Length))
+            if (!HidD_GetFeature(_handle, arrFtrRep, arrFtrRep.Length))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -295,23 +294,23 @@ namespace Lanvarel.MSTAR.HidLib
         {
             lock (_sync)
             {
-                if (_mOFile != null)
+                if (_file != null)
                 {
-                    _mOFile.Close();
-                    _mOFile = null;
+                    _file.Close();
+                    _file = null;
                 }
 
-                if (_mHHandle == null)
+                if (_handle == null)
                 {
                     return;
                 }
 
-                if (_mHHandle.IsClosed)
+                if (_handle.IsClosed)
                 {
                     return;
                 }
-                _mHHandle.Close();
-                _mHHandle = null;
+                _handle.Close();
+                _handle = null;
             }
         }
 
@@ -335,10 +334,10 @@ namespace Lanvarel.MSTAR.HidLib
         {
             // Also true when the open in Initialise failed and the handle was closed or is
             // invalid.
-            get { return _mHHandle == null || _mHHandle.IsClosed || _mHHandle.IsInvalid; }
+            get { return _handle == null || _handle.IsClosed || _handle.IsInvalid; }
         }
         [Browsable(false)]
-        public bool IsBusy => MWorker.IsBusy;
+        public bool IsBusy => Worker.IsBusy;
 
         #endregion
         
@@ -359,11 +358,11 @@ namespace Lanvarel.MSTAR.HidLib
         {
             add
             {
-                MWorker.ProgressChanged += value;
+                Worker.ProgressChanged += value;
             }
             remove
             {
-                MWorker.ProgressChanged -= value;
+                Worker.ProgressChanged -= value;
             }
         }
 
@@ -371,11 +370,11 @@ namespace Lanvarel.MSTAR.HidLib
         {
             add
             {
-                MWorker.RunWorkerCompleted += value;
+                Worker.RunWorkerCompleted += value;
             }
             remove
             {
-                MWorker.RunWorkerCompleted -= value;
+                Worker.RunWorkerCompleted -= value;
             }
         }
 
@@ -383,11 +382,11 @@ namespace Lanvarel.MSTAR.HidLib
         {
             add
             {
-                MWorker.DoWork += value;
+                Worker.DoWork += value;
             }
             remove
             {
-                MWorker.DoWork -= value;
+                Worker.DoWork -= value;
             }
         }
 
@@ -397,9 +396,9 @@ namespace Lanvarel.MSTAR.HidLib
         /// </summary>
         public void RunWorkerAsync()
         {
-            if (!MWorker.IsBusy)
+            if (!Worker.IsBusy)
             {
-                MWorker.RunWorkerAsync();
+                Worker.RunWorkerAsync();
             }else
             {
                 SyncLogger.Warn("HidDevice.RunWorkerAsync", "Worker Is Busy Now");
@@ -408,9 +407,9 @@ namespace Lanvarel.MSTAR.HidLib
 
         public void RunWorkerAsync(Object argument)
         {
-            if (!MWorker.IsBusy)
+            if (!Worker.IsBusy)
             {
-                MWorker.RunWorkerAsync(argument);
+                Worker.RunWorkerAsync(argument);
             }else
             {
                 SyncLogger.Warn("HidDevice.RunWorkerAsync", "Worker Is Busy Now");

@@ -13,7 +13,7 @@ namespace Lanvarel.MSTAR.PhysicalDevice
         string _description;
         readonly string _devicePath;
         string[] _hwIds;
-        string _mInstanceId;
+        string _instanceId;
         string _physicaldeviceobjectname;
 
         public PhysicalDevice(string devicePath)
@@ -28,7 +28,7 @@ namespace Lanvarel.MSTAR.PhysicalDevice
             _hwIds = new[] { hardwareId };
             _physicaldeviceobjectname = name;
             _description = description;
-            _mInstanceId = devicePath;
+            _instanceId = devicePath;
         }
 
         public string Description
@@ -50,7 +50,7 @@ namespace Lanvarel.MSTAR.PhysicalDevice
 
         public string InstanceId
         {
-            get { return _mInstanceId ?? (_mInstanceId = PhysicalDeviceInfo.GetDeviceProperty(_devicePath, PhysicalDeviceInfo.DeviceRegistryProperties.InstanceId).Replace("\0", "")); }
+            get { return _instanceId ?? (_instanceId = PhysicalDeviceInfo.GetDeviceProperty(_devicePath, PhysicalDeviceInfo.DeviceRegistryProperties.InstanceId).Replace("\0", "")); }
         }
 
         public string PhysicalDeviceObjectName
