@@ -13,7 +13,9 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Lanvarel.NETMF.MSTAR;
+using Lanvarel.NETMF.MSTAR.UPOS;
 using FN = Lanvarel.NETMF.MSTAR.MStarConst.MSTAR_TK_OPOS_FN_CODE;
+using ID = Lanvarel.NETMF.MSTAR.MStarConst.MSTAR_TK_REPORT_ID;
 
 namespace Lanvarel.MSTAR.HidLib
 {
@@ -384,10 +386,10 @@ namespace Lanvarel.MSTAR.HidLib
             byte[] block;
             switch (buffer[0])
             {
-                case 1:
+                case (byte)ID.FEATURE:
                     block = connection.Answer;
                     break;
-                case 3:
+                case (byte)ID.OUTPUT:
                     if (connection.Staged.Count == 0)
                     {
                         connection.Drain();
@@ -411,21 +413,21 @@ namespace Lanvarel.MSTAR.HidLib
 
         public bool SetFeature(PtyConnection connection, byte[] buffer)
         {
-            if (buffer[0] == 6)
+            if (buffer[0] == (byte)ID.CMD)
             {
                 var command = new Fields(buffer, 1).U32();
                 connection.HidOpen = command == (uint)MStarConst.MSTAR_TK_COMMAND.OPEN_HID;
                 SendPrinterStatus(connection);
-                return command == 1 || command == 2;
+                return command == (uint)MStarConst.MSTAR_TK_COMMAND.OPEN_HID || command == (uint)MStarConst.MSTAR_TK_COMMAND.CLOSE_HID;
             }
-            if (buffer[0] != 1)
+            if (buffer[0] != (byte)ID.FEATURE)
                 return false;
             var fn = (FN)buffer[2];
             var rc = new Fields(buffer, 3).U32();
             connection.Staged.Clear();
             connection.Answer = (byte[])buffer.Clone();
             connection.Answer[1] = RESPONSE;
-            Send(connection, 9, fn.ToString());
+            Send(connection, (byte)ID.DBG, fn.ToString());
             try
             {
                 Handle(connection, fn, rc, new Fields(buffer, 7));
@@ -437,7 +439,7 @@ namespace Lanvarel.MSTAR.HidLib
                 connection.Strings.Clear();
                 connection.Staged.Clear();
                 connection.Answer = new byte[MStarStandIn.ReportLength];
-                connection.Answer[0] = 1;
+                connection.Answer[0] = (byte)ID.FEATURE;
                 connection.Answer[1] = ERROR;
                 connection.Answer[2] = (byte)fn;
                 connection.Answer[3] = (byte)(ex.Code >> 8);
@@ -451,7 +453,7 @@ namespace Lanvarel.MSTAR.HidLib
         public void SendPrinterStatus(PtyConnection connection)
         {
             if (connection.HidOpen)
-                connection.Send(new byte[] { 8, (byte)Status, (byte)(Status >> 8), 0x00, 0x7F }.Concat(new byte[59]).ToArray());
+                connection.Send(new byte[] { (byte)ID.PRINTER_STATUS, (byte)Status, (byte)(Status >> 8), 0x00, 0x7F }.Concat(new byte[59]).ToArray());
         }
 
         /// <summary>
@@ -461,11 +463,11 @@ namespace Lanvarel.MSTAR.HidLib
         private void SendStatus(PtyConnection connection)
         {
             var report = new byte[MStarStandIn.ReportLength];
-            report[0] = 4;
+            report[0] = (byte)ID.STATUS;
             report[2] = (byte)(_dayReceipts + _dayVoided > 0 ? 0x02 : 0x00);
-            Fields.PutU32(report, 3, (uint)(_receiptOpen ? 2 : 1));
-            Fields.PutU32(report, 7, 4);
-            Fields.PutU32(report, 11, (uint)(_lastError == 0 ? 0 : 106));
+            Fields.PutU32(report, 3, (uint)(_receiptOpen ? OPOS.PRINTER_STATE.FISCAL_RECEIPT : OPOS.PRINTER_STATE.MONITOR));
+            Fields.PutU32(report, 7, (uint)OPOS.RECEIPT_TYPE.SALES);
+            Fields.PutU32(report, 11, (uint)(_lastError == 0 ? OPOS.ERROR_CODE.SUCCESS : OPOS.ERROR_CODE.ILLEGAL));
             Fields.PutU32(report, 15, _lastError);
             Fields.PutU32(report, 19, (uint)(1000 - _zReports.Count));
             connection.Send(report);
@@ -486,7 +488,7 @@ namespace Lanvarel.MSTAR.HidLib
         {
             if (_receiptOpen)
                 _receiptLines.Add(line);
-            Send(connection, 5, line);
+            Send(connection, (byte)ID.LOG, line);
         }
 
         private static string Money(long cents)
